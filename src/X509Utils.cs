@@ -154,11 +154,12 @@ namespace Customs.BravaRia
         {            
             if (!string.IsNullOrEmpty(keyId)) {
                 // A 40-character value with spaces removed is taken as a hex subject key
-                // identifier (20 bytes); anything else is treated as a subject SERIALNUMBER.
+                // identifier (20 bytes); anything else is a subject SERIALNUMBER, searched for among
+                // the subject's values as GetCertificate(AsymmetricAlgorithm) does.
                 if (keyId.Replace(" ", "").Length == 40)
                     return FindCertificate(X509FindType.FindBySubjectKeyIdentifier, keyId, true);
                 else
-                    return FindCertificate(X509FindType.FindBySubjectName, "SERIALNUMBER=" + keyId, true);
+                    return FindCertificate(X509FindType.FindBySubjectName, keyId, true);
             } else {            
                 // An empty id falls back to the key found on the inserted token, which may show
                 // the retry dialog.

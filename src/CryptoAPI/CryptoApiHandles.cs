@@ -109,4 +109,94 @@ namespace Customs.BravaRia.CryptoAPI
         }
     }
 
+    internal sealed class SafeKeyHandle : SafeHandleZeroOrMinusOneIsInvalid
+    {
+        [DllImport("advapi32.dll", SetLastError = true)]
+        [SuppressUnmanagedCodeSecurity()]
+        [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+        private static extern bool CryptDestroyKey(IntPtr hKey);
+
+        private SafeKeyHandle()
+            : base(true)
+        {
+        }
+
+        private SafeKeyHandle(IntPtr handle)
+            : base(true)
+        {
+            SetHandle(handle);
+        }
+
+        protected override bool ReleaseHandle()
+        {
+            Logger.Debug(string.Format("SafeKeyHandle.ReleaseHandle: CryptDestroyKey. keyHandle = {0}", handle));
+            return CryptDestroyKey(handle);
+        }
+
+        internal static SafeKeyHandle InvalidHandle
+        {
+            get { return new SafeKeyHandle(IntPtr.Zero); }
+        }
+    }
+
+    internal sealed class SafeCertContextHandle : SafeHandleZeroOrMinusOneIsInvalid
+    {
+        [DllImport("crypt32.dll", SetLastError = true)]
+        [SuppressUnmanagedCodeSecurity()]
+        [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+        private static extern bool CertFreeCertificateContext(IntPtr pCertContext);
+
+        private SafeCertContextHandle()
+            : base(true)
+        {
+        }
+
+        private SafeCertContextHandle(IntPtr handle)
+            : base(true)
+        {
+            SetHandle(handle);
+        }
+
+        protected override bool ReleaseHandle()
+        {
+            Logger.Debug(string.Format("SafeCertContextHandle.ReleaseHandle: CertFreeCertificateContext. handle = {0}", handle));
+            return CertFreeCertificateContext(handle);
+        }
+
+        internal static SafeCertContextHandle InvalidHandle
+        {
+            get { return new SafeCertContextHandle(IntPtr.Zero); }
+        }
+    }
+
+    internal sealed class SafeCrlContextHandle : SafeHandleZeroOrMinusOneIsInvalid
+    {
+        [DllImport("crypt32.dll", SetLastError = true)]
+        [SuppressUnmanagedCodeSecurity()]
+        [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+        private static extern bool CertFreeCRLContext(IntPtr pCrlContext);
+
+        private SafeCrlContextHandle()
+            : base(true)
+        {
+        }
+
+        private SafeCrlContextHandle(IntPtr handle)
+            : base(true)
+        {
+            SetHandle(handle);
+        }
+
+        protected override bool ReleaseHandle()
+        {
+            Logger.Debug(string.Format("SafeCrlContextHandle.ReleaseHandle: CertFreeCRLContext. handle = {0}", handle));
+            return CertFreeCRLContext(handle);
+        }
+
+        internal static SafeCrlContextHandle InvalidHandle
+        {
+            get { return new SafeCrlContextHandle(IntPtr.Zero); }
+        }
+    }
+
 }

@@ -175,12 +175,15 @@ namespace Customs.BravaRia.Xml
 						CryptoAPI.Utils.EncodeHexString(subjectKeyIdentifier));
 				}
 
+				// Without IncludeCertificate there are no issuer serials and no certificates: both lists are null.
+				if (keyInfoX509Data.IssuerSerials != null)
 				foreach (X509IssuerSerial issuerSerial in keyInfoX509Data.IssuerSerials)
 				{
 					Logger.Info("IssuerName = {0}, SerialNumber = {1}",
 						issuerSerial.IssuerName, issuerSerial.SerialNumber);
 				}
 
+				if (keyInfoX509Data.Certificates != null)
 				foreach (object certificate2 in keyInfoX509Data.Certificates)
 				{
 					Logger.Info("Certificate = \r\n{0}", certificate2);

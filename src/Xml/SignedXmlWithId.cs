@@ -10,6 +10,17 @@ namespace Customs.BravaRia.Xml
     /// </summary>
     public class SignedXmlWithId : SignedXml
     {
+        /// <summary>
+        /// Registers the providers' signature methods and digests before SignedXml looks them up.
+        /// </summary>
+        static SignedXmlWithId()
+        {
+            CryptoConfig.AddAlgorithm(typeof(Avest.Bign_AvCSP_SignatureDescription), "http://www.w3.org/2001/04/xmldsig-more#bign-with-hbelt");
+            CryptoConfig.AddAlgorithm(typeof(Enigma.RALNEVAN_1176_2_EnigmaCSP_SignatureDescription), "http://www.w3.org/2001/04/xmldsig-more#RALNEVAN1176199-RALNEVAN1176299");
+            CryptoConfig.AddAlgorithm(typeof(Avest.HBelt_AvCSP), "http://www.w3.org/2001/04/xmldsig-more#hbelt");
+            CryptoConfig.AddAlgorithm(typeof(Enigma.RALNEVAN_1176_1_EnigmaCSP), "http://www.w3.org/2001/04/xmldsig-more#RALNEVAN1176199");
+        }
+
         public SignedXmlWithId(XmlDocument xml)
             : base(xml)
         {

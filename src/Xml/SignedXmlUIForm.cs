@@ -52,6 +52,7 @@ namespace Customs.BravaRia.Xml
 
             Controls.Add(_details);
             Controls.Add(buttons);
+            ActiveControl = _closeButton;
             AcceptButton = _closeButton;
             CancelButton = _closeButton;
         }
@@ -87,7 +88,7 @@ namespace Customs.BravaRia.Xml
 
             text.AppendLine("XML подписи:");
             text.AppendLine(signature.GetXml());
-            return text.ToString().Replace("\n", Environment.NewLine).Replace("\r\r", "\r");
+            return text.ToString();
         }
 
         private void OnCertificateClick(object sender, EventArgs e)

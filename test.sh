@@ -10,9 +10,9 @@ dotnet build tests/Customs.BravaRia.Tests/Customs.BravaRia.Tests.csproj -nologo 
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
-export HOME="$root/.run/test-home" BRAVARIA_TOKEN="$root/.run/test-token"
+export HOME="$root/.run/test-home" BRAVARIA_TOKEN="$root/.run/test-token" TMPDIR="$root/.run/test-tmp"
 unset XDG_CONFIG_HOME XDG_DATA_HOME
-rm -rf "$HOME" "$BRAVARIA_TOKEN" && mkdir -p "$HOME"
+rm -rf "$HOME" "$BRAVARIA_TOKEN" "$TMPDIR" && mkdir -p "$HOME" "$TMPDIR"
 stubs/bin/mktoken || exit 1
 
 cd .run/tests

@@ -87,6 +87,21 @@ namespace Customs.BravaRia.Tests
         }
 
         [Fact]
+        public void LoggerWritesTheDatedLogAtTheConfiguredLevel()
+        {
+            new COM.SignedXml().VerifyXml("", "SID-goods", 0);
+
+            string path = Path.Combine(Path.GetTempPath(), "BravaRia-" + DateTime.Today.ToString("dd.MM.yyyy") + ".log");
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                string log = reader.ReadToEnd();
+                Assert.Contains("WARNING", log);
+                Assert.Contains("Отсутствуют данные подписи", log);
+                Assert.DoesNotContain(" DEBUG ", log);
+            }
+        }
+
+        [Fact]
         public void VerifyXmlRejectsBadArguments()
         {
             var signedXml = new COM.SignedXml();

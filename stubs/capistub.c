@@ -467,14 +467,14 @@ BOOL CryptAcquireCertificatePrivateKey(CONTEXT *c, DWORD flags, void *reserved, 
     for (k = 0; type && !found && container_name(type, k, name, sizeof name); k++) {
         if ((key = load_container(type, name)) != NULL) {
             found = ec_parts(key, params, &plen, point, &len) && len == bits->length && !memcmp(point, bits->data, len);
-            EVP_PKEY_free(key);
+            if (!found) EVP_PKEY_free(key);
         }
     }
     X509_free(x);
     if (!found) FAIL(CRYPT_E_NO_KEY_PROPERTY);
-    if (!CryptAcquireContextW(phProv, NULL, NULL, type, 0)) return 0;
-    EVP_PKEY_free((*phProv)->key);
-    (*phProv)->key = load_container(type, name);
+    *phProv = calloc(1, sizeof **phProv);
+    (*phProv)->type = type;
+    (*phProv)->key = key;
     strcpy((*phProv)->container, name);
     *keySpec = AT_SIGNATURE;
     *callerFree = 1;
@@ -486,13 +486,11 @@ BOOL CryptAcquireCertificatePrivateKey(CONTEXT *c, DWORD flags, void *reserved, 
 STORE *CertOpenStore(void *provider, DWORD encoding, void *hProv, DWORD flags, const WCHAR *name)
 {
     char n[64];
-    const char *home = getenv("XDG_CONFIG_HOME");
+    const char *xdg = getenv("XDG_CONFIG_HOME");
     STORE *s = calloc(1, sizeof *s);
     narrow(name, n, sizeof n);
-    if (home)
-        snprintf(s->path, sizeof s->path, "%s/.mono/certs/%s", home, strcmp(n, "Root") ? n : "Trust");
-    else
-        snprintf(s->path, sizeof s->path, "%s/.config/.mono/certs/%s", getenv("HOME"), strcmp(n, "Root") ? n : "Trust");
+    snprintf(s->path, sizeof s->path, "%s%s/.mono/certs/%s", xdg ? xdg : getenv("HOME"), xdg ? "" : "/.config",
+             strcmp(n, "Root") ? n : "Trust");
     return s;
 }
 

@@ -72,7 +72,7 @@ typedef struct { DWORD dwSize; void *hwndParent; DWORD dwFlags; WCHAR *szTitle; 
 
 typedef struct { DWORD type; char container[256]; EVP_PKEY *key; int verify; int next; } PROV;
 typedef struct { PROV *prov; DWORD alg; EVP_MD_CTX *ctx; int used; int final; BYTE val[32]; } HASH;
-typedef struct { DWORD type; EVP_PKEY *pkey; } KEY;
+typedef struct { EVP_PKEY *pkey; } KEY;
 typedef struct { char path[1024]; } STORE;
 
 static const char *prov_name(DWORD type) { return type == 423 ? "Avest CSP Bel Pro" : "EnigmaCSP"; }
@@ -277,10 +277,9 @@ BOOL CryptVerifySignatureW(HASH *h, const BYTE *sig, DWORD len, KEY *key, const 
 
 /* ---- advapi32 and crypt32: keys ---- */
 
-static KEY *new_key(DWORD type, EVP_PKEY *pkey)
+static KEY *new_key(EVP_PKEY *pkey)
 {
     KEY *k = calloc(1, sizeof *k);
-    k->type = type;
     k->pkey = pkey;
     return k;
 }
@@ -289,7 +288,7 @@ BOOL CryptGetUserKey(PROV *p, DWORD keySpec, KEY **phKey)
 {
     if (!p->key || keySpec != AT_SIGNATURE) FAIL(NTE_NO_KEY);
     EVP_PKEY_up_ref(p->key);
-    *phKey = new_key(p->type, p->key);
+    *phKey = new_key(p->key);
     return 1;
 }
 
@@ -329,7 +328,7 @@ BOOL CryptImportPublicKeyInfo(PROV *p, DWORD encoding, const CERT_PUBLIC_KEY_INF
     key = ec_public(info->Algorithm.Parameters.pbData, info->Algorithm.Parameters.cbData,
                     info->PublicKey.pbData, info->PublicKey.cbData);
     if (!key) FAIL(CRYPT_E_ASN1_BADTAG);
-    *phKey = new_key(p->type, key);
+    *phKey = new_key(key);
     return 1;
 }
 

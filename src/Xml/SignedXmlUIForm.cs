@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 
@@ -11,14 +12,14 @@ namespace Customs.BravaRia.Xml
     /// </summary>
     public class SignedXmlUIForm : Form
     {
-        private RALNEVANXmlSignature _signature;
+        private X509Certificate2 _certificate;
         private TextBox _details;
         private Button _certificateButton;
         private Button _closeButton;
 
         public SignedXmlUIForm(RALNEVANXmlSignature signature)
         {
-            _signature = signature;
+            _certificate = signature.KeyInfo.Certificate;
 
             Text = "Параметры подписи";
             Size = new Size(640, 480);
@@ -30,12 +31,12 @@ namespace Customs.BravaRia.Xml
             _details.ScrollBars = ScrollBars.Both;
             _details.WordWrap = false;
             _details.Dock = DockStyle.Fill;
-            _details.Text = Describe(signature);
+            _details.Text = Describe(signature, _certificate);
 
             _certificateButton = new Button();
             _certificateButton.Text = "Сертификат...";
             _certificateButton.AutoSize = true;
-            _certificateButton.Enabled = signature.KeyInfo.Certificate != null;
+            _certificateButton.Enabled = _certificate != null;
             _certificateButton.Click += OnCertificateClick;
 
             _closeButton = new Button();
@@ -57,7 +58,7 @@ namespace Customs.BravaRia.Xml
             CancelButton = _closeButton;
         }
 
-        private static string Describe(RALNEVANXmlSignature signature)
+        private static string Describe(RALNEVANXmlSignature signature, X509Certificate2 certificate)
         {
             int status = signature.Status;
             StringBuilder text = new StringBuilder();
@@ -68,7 +69,6 @@ namespace Customs.BravaRia.Xml
             text.AppendLine("Алгоритм подписи: " + signature.SignatureAlgorithm);
             text.AppendLine("Значение подписи: " + signature.SignatureValue);
 
-            var certificate = signature.KeyInfo.Certificate;
             if (certificate != null)
             {
                 text.AppendLine("Владелец сертификата: " + certificate.Subject);
@@ -95,7 +95,7 @@ namespace Customs.BravaRia.Xml
         {
             try
             {
-                CryptoAPI.Utils.DisplayCertificate(_signature.KeyInfo.Certificate, Handle);
+                CryptoAPI.Utils.DisplayCertificate(_certificate, Handle);
             }
             catch (Exception ex)
             {

@@ -28,15 +28,16 @@ namespace Customs.BravaRia.Avest
 
         /// <summary>
         /// A process-wide verify-only context, created lazily and kept for reuse; the check and the
-        /// assignment are not synchronized, so concurrent first calls may each acquire a separate
-        /// context.
+        /// assignment are made under one lock, so concurrent first calls acquire one context.
         /// </summary>
         static SafeProvHandle safeProvHandle = SafeProvHandle.InvalidHandle;
+        static readonly object sync = new object();
 
         internal static SafeProvHandle StaticProv
         {
             get
             {
+                lock (sync)
                 if (safeProvHandle.IsInvalid)
                 {
                     // создание объекта CSP

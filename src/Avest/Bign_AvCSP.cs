@@ -55,7 +55,15 @@ namespace Customs.BravaRia.Avest
             Logger.Debug(String.Format("Bign_AvCSP: CryptAcquireContext succeeded. provHandle = {0}", _safeProvHandle.DangerousGetHandle()));
 
             // получение секретного ключа
-            _safeKeyHandle = _GetKey(_safeProvHandle);
+            try
+            {
+                _safeKeyHandle = _GetKey(_safeProvHandle);
+            }
+            catch
+            {
+                _safeProvHandle.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -79,16 +87,33 @@ namespace Customs.BravaRia.Avest
             Logger.Debug(String.Format("Bign_AvCSP: CryptAcquireContext succeeded. provHandle = {0}", _safeProvHandle.DangerousGetHandle()));
 
             // получение секретного ключа
-            _safeKeyHandle = _GetKey(_safeProvHandle);
+            try
+            {
+                _safeKeyHandle = _GetKey(_safeProvHandle);
+            }
+            catch
+            {
+                _safeProvHandle.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
-        /// The provider handle passed in becomes owned by this instance and is closed in Dispose.
+        /// The provider handle passed in becomes owned by this instance and is closed in Dispose,
+        /// or here when it holds no signature key.
         /// </summary>
         internal Bign_AvCSP(SafeProvHandle provHandle)
         {
             _safeProvHandle = provHandle;
-            _safeKeyHandle = _GetKey(_safeProvHandle);
+            try
+            {
+                _safeKeyHandle = _GetKey(_safeProvHandle);
+            }
+            catch
+            {
+                _safeProvHandle.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -111,8 +136,16 @@ namespace Customs.BravaRia.Avest
 
             SafeKeyHandle hKey = SafeKeyHandle.InvalidHandle;
 
-            hKey = _ImportPublicKeyInfo(safeProvHandle, pubKey.Oid.Value, pubKey.EncodedParameters.RawData,
-                pubKey.EncodedKeyValue.RawData);
+            try
+            {
+                hKey = _ImportPublicKeyInfo(safeProvHandle, pubKey.Oid.Value, pubKey.EncodedParameters.RawData,
+                    pubKey.EncodedKeyValue.RawData);
+            }
+            catch
+            {
+                safeProvHandle.Dispose();
+                throw;
+            }
 
             Bign_AvCSP aci = new Bign_AvCSP(safeProvHandle, hKey);
 
@@ -149,20 +182,28 @@ namespace Customs.BravaRia.Avest
                 UInt32 pbDataPubInfoLen = (UInt32) System.Runtime.InteropServices.Marshal.SizeOf(typeof (CAPIBase.CERT_PUBLIC_KEY_INFO));
                 var pbDataPubInfoPtr = Utils.LocalAlloc(0, new IntPtr(pbDataPubInfoLen));
                 System.Runtime.InteropServices.Marshal.StructureToPtr(pubInfo, pbDataPubInfoPtr.DangerousGetHandle(), false);
-
-                var hKey = SafeKeyHandle.InvalidHandle;
-                Logger.Debug("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo");
-                // 0x00010001 is X509_ASN_ENCODING combined with PKCS_7_ASN_ENCODING.
-                if (!CAPISafe.CryptImportPublicKeyInfo(provHandle, 0x00010001, pbDataPubInfoPtr.DangerousGetHandle(), ref hKey))
+                try
                 {
-                    Logger.Debug(String.Format("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo failed. provHandle = {0}",
-                        provHandle.DangerousGetHandle()));
-                    throw new CryptographicException(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
-                }
-                Logger.Debug(String.Format("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo succeeded. provHandle = {0}, keyHandle = {1}",
-                    provHandle.DangerousGetHandle(), hKey.DangerousGetHandle()));
+                    var hKey = SafeKeyHandle.InvalidHandle;
+                    Logger.Debug("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo");
+                    // 0x00010001 is X509_ASN_ENCODING combined with PKCS_7_ASN_ENCODING.
+                    if (!CAPISafe.CryptImportPublicKeyInfo(provHandle, 0x00010001, pbDataPubInfoPtr.DangerousGetHandle(), ref hKey))
+                    {
+                        Logger.Debug(String.Format("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo failed. provHandle = {0}",
+                            provHandle.DangerousGetHandle()));
+                        throw new CryptographicException(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+                    }
+                    Logger.Debug(String.Format("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo succeeded. provHandle = {0}, keyHandle = {1}",
+                        provHandle.DangerousGetHandle(), hKey.DangerousGetHandle()));
 
-                return hKey;
+                    return hKey;
+                }
+                finally
+                {
+                    // Frees the OID string that StructureToPtr copied, then the structure itself.
+                    System.Runtime.InteropServices.Marshal.DestroyStructure(pbDataPubInfoPtr.DangerousGetHandle(), typeof (CAPIBase.CERT_PUBLIC_KEY_INFO));
+                    pbDataPubInfoPtr.Close();
+                }
             }
             finally
             {
@@ -416,13 +457,11 @@ namespace Customs.BravaRia.Avest
                 Logger.Debug(String.Format("Bign_AvCSP._VerifyHash: CryptVerifySignature succeeded. provHandle = {0}, hashHandle = {1}, result = {2}",
                     hProv.DangerousGetHandle(), hashHandle.DangerousGetHandle(), result));
 
-                // The hash handle is disposed only on the success path; if an exception is thrown
-                // earlier, it is left for the SafeHandle finalizer.
-                hashHandle.Dispose();
                 return result;
             }
             finally
             {
+                hashHandle.Dispose();
                 ptrSignature.Close();
                 ptrToHashParam.Close();
             }

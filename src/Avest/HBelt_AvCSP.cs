@@ -56,10 +56,14 @@ namespace Customs.BravaRia.Avest
 
         /// <summary>
         /// This uses whatever handle HashCore left. If no data was hashed after Initialize, the
-        /// handle is closed and the provider call fails.
+        /// handle is closed, and HashCore creates it first, for the hash of empty input.
         /// </summary>
         protected override byte[] HashFinal()
         {
+            if (_safeHashHandle.IsInvalid || _safeHashHandle.IsClosed)
+            {
+                HashCore(new byte[0], 0, 0);
+            }
             return _EndHash(_safeHashHandle);
         }
 

@@ -24,6 +24,11 @@ namespace Customs.BravaRia.Avest
         private SafeHashHandle _safeHashHandle = SafeHashHandle.InvalidHandle;
 
         /// <summary>
+        /// The IV given to the constructor; set again on every hash that HashCore recreates.
+        /// </summary>
+        private byte[] _initVector;
+
+        /// <summary>
         /// Конструктор.
         /// </summary>
         public RALNEVAN_1176_1_AvCSP()
@@ -51,6 +56,7 @@ namespace Customs.BravaRia.Avest
         {
             // Sets the IV right after the handle is created, before any data is hashed.
             _SetInitVector(_safeHashHandle, initVector);
+            _initVector = initVector;
         }
 
         private static void _SetInitVector(SafeHashHandle hHash, byte[] initVector)
@@ -68,16 +74,18 @@ namespace Customs.BravaRia.Avest
 
                 // The BLOB struct is marshalled to native memory because CryptSetHashParam takes a
                 // pointer to it.
-                var pvSizeInfoPtr = Utils.LocalAlloc(0, new IntPtr(pvSizeInfoSize));
-                Marshal.StructureToPtr(cryptAlgInfo, pvSizeInfoPtr.DangerousGetHandle(), false);
-                Logger.Debug("RALNEVAN_1176_1_AvCSP: CryptSetHashParam");
-                if (!CAPISafe.CryptSetHashParam(hHash, HP_INIT_VECTOR, pvSizeInfoPtr.DangerousGetHandle(),
-                                             0))
+                using (var pvSizeInfoPtr = Utils.LocalAlloc(0, new IntPtr(pvSizeInfoSize)))
                 {
-                    Logger.Debug(string.Format("RALNEVAN_1176_1_AvCSP: CryptSetHashParam failed. provHandle = {0}, hashHandle = {1}", AvCSP.StaticProv.DangerousGetHandle(), hHash.DangerousGetHandle()));
-                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                    Marshal.StructureToPtr(cryptAlgInfo, pvSizeInfoPtr.DangerousGetHandle(), false);
+                    Logger.Debug("RALNEVAN_1176_1_AvCSP: CryptSetHashParam");
+                    if (!CAPISafe.CryptSetHashParam(hHash, HP_INIT_VECTOR, pvSizeInfoPtr.DangerousGetHandle(),
+                                                 0))
+                    {
+                        Logger.Debug(string.Format("RALNEVAN_1176_1_AvCSP: CryptSetHashParam failed. provHandle = {0}, hashHandle = {1}", AvCSP.StaticProv.DangerousGetHandle(), hHash.DangerousGetHandle()));
+                        throw new CryptographicException(Marshal.GetLastWin32Error());
+                    }
+                    Logger.Debug(string.Format("RALNEVAN_1176_1_AvCSP: CryptSetHashParam succeeded. provHandle = {0}, hashHandle = {1}", AvCSP.StaticProv.DangerousGetHandle(), hHash.DangerousGetHandle()));
                 }
-                Logger.Debug(string.Format("RALNEVAN_1176_1_AvCSP: CryptSetHashParam succeeded. provHandle = {0}, hashHandle = {1}", AvCSP.StaticProv.DangerousGetHandle(), hHash.DangerousGetHandle()));
             }
         }
 
@@ -86,8 +94,8 @@ namespace Customs.BravaRia.Avest
         /// </summary>
         protected override void HashCore(byte[] array, int ibStart, int cbSize)
         {
-            // Initialize disposes the handle, so a fresh hash is created on the next data block;
-            // an IV set by the constructor is not applied again.
+            // Initialize disposes the handle, so a fresh hash is created on the next data block,
+            // with the IV given to the constructor.
             if (_safeHashHandle.IsInvalid || _safeHashHandle.IsClosed)
             {
                 var cHash = SafeHashHandle.InvalidHandle;
@@ -99,6 +107,8 @@ namespace Customs.BravaRia.Avest
                 }
                 _safeHashHandle = cHash;
                 Logger.Debug(string.Format("RALNEVAN_1176_1_AvCSP.Initialize: CryptCreateHash succeeded. provHandle = {0}, hashHandle = {1}", AvCSP.StaticProv.DangerousGetHandle(), _safeHashHandle.DangerousGetHandle()));
+                if (_initVector != null)
+                    _SetInitVector(_safeHashHandle, _initVector);
             }
 
             _HashData(_safeHashHandle, array, ibStart, cbSize);
@@ -112,6 +122,9 @@ namespace Customs.BravaRia.Avest
         /// </returns>
         protected override byte[] HashFinal()
         {
+            // With no data since Initialize, HashCore first creates the hash, of empty input.
+            if (_safeHashHandle.IsInvalid || _safeHashHandle.IsClosed)
+                HashCore(new byte[0], 0, 0);
             return _EndHash(_safeHashHandle);
         }
 

@@ -11,6 +11,7 @@ namespace Customs.BravaRia.Enigma
 		/// released here.
 		/// </summary>
 		static SafeProvHandle safeProvHandle = SafeProvHandle.InvalidHandle;
+		static readonly object sync = new object();
 
 		internal const uint PROV_ENIGMA = 31;
 		internal const string ENIGMA_PROV = "EnigmaCSP";
@@ -28,8 +29,9 @@ namespace Customs.BravaRia.Enigma
 		{
 			get
 			{
-				// The check and the assignment are not synchronized, so concurrent first calls can
-				// each acquire a context; the handle stored last is the one kept.
+				// The check and the assignment are made under one lock, so concurrent first calls
+				// acquire one context.
+				lock (sync)
 				if (safeProvHandle.IsInvalid)
 				{
 					SafeProvHandle safeProvHandleTemp = SafeProvHandle.InvalidHandle;

@@ -20,6 +20,12 @@ namespace Customs.BravaRia.Enigma
 
         private SafeHashHandle _safeHashHandle = SafeHashHandle.InvalidHandle;
 
+        /// <summary>
+        /// The start value given to the constructor; set again on every hash that HashCore
+        /// recreates.
+        /// </summary>
+        private byte[] _initVector;
+
         // constructor
         // prepare to compute hash from RALNEVAN 1176.1 cryptoprovider implementation
         public RALNEVAN_1176_1_EnigmaCSP()
@@ -43,6 +49,7 @@ namespace Customs.BravaRia.Enigma
             : this()
         {
             _SetInitVector(_safeHashHandle, initVector);
+            _initVector = initVector;
         }
 
         // configure start value
@@ -81,7 +88,7 @@ namespace Customs.BravaRia.Enigma
         protected unsafe override void HashCore(byte[] array, int ibStart, int cbSize)
         {
             // Initialize disposes the handle, so the first block after it recreates the hash
-            // object lazily here.
+            // object lazily here, with the start value given to the constructor.
             if (_safeHashHandle.IsInvalid || _safeHashHandle.IsClosed)
             {
                 SafeHashHandle hHash = SafeHashHandle.InvalidHandle;
@@ -95,6 +102,10 @@ namespace Customs.BravaRia.Enigma
 
                 _safeHashHandle = hHash;
                 Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP.Initialize: CryptCreateHash succeeded. provHandle = {0}, hashHandle = {1}", EnigmaCSP.StaticProv.DangerousGetHandle(), _safeHashHandle.DangerousGetHandle()));
+                if (_initVector != null)
+                {
+                    _SetInitVector(_safeHashHandle, _initVector);
+                }
             }
 
             _HashData(_safeHashHandle, array, ibStart, cbSize);
@@ -127,6 +138,11 @@ namespace Customs.BravaRia.Enigma
         // Note: hash object remains ready to compute another hash value
         protected unsafe override byte[] HashFinal()
         {
+            // With no data since Initialize, HashCore first creates the hash object, of empty input.
+            if (_safeHashHandle.IsInvalid || _safeHashHandle.IsClosed)
+            {
+                HashCore(new byte[0], 0, 0);
+            }
             return _EndHash(_safeHashHandle);
         }
 

@@ -60,9 +60,17 @@ namespace Customs.BravaRia.Enigma
 
             Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP: CryptAcquireContext succeeded. provHandle = {0}", _safeProvHandle.DangerousGetHandle()));
 
-            // Throws if the container has no signature key, leaving the acquired provider handle
-            // held by the field rather than freed here.
-            _safeKeyHandle = _GetKey(_safeProvHandle);
+            // Throws if the container has no signature key, after freeing the acquired provider
+            // handle.
+            try
+            {
+                _safeKeyHandle = _GetKey(_safeProvHandle);
+            }
+            catch
+            {
+                _safeProvHandle.Dispose();
+                throw;
+            }
         }
 
         // constructor
@@ -92,7 +100,15 @@ namespace Customs.BravaRia.Enigma
 
             Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP: CryptAcquireContext succeeded. provHandle = {0}", _safeProvHandle.DangerousGetHandle()));
 
-            _safeKeyHandle = _GetKey(_safeProvHandle);
+            try
+            {
+                _safeKeyHandle = _GetKey(_safeProvHandle);
+            }
+            catch
+            {
+                _safeProvHandle.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -125,7 +141,15 @@ namespace Customs.BravaRia.Enigma
             SafeKeyHandle hKey = SafeKeyHandle.InvalidHandle;
 
             // import public key from certificate
-            hKey = _ImportPublicKeyInfo(hProv, pubKey.Oid.Value, pubKey.EncodedParameters.RawData, pubKey.EncodedKeyValue.RawData);
+            try
+            {
+                hKey = _ImportPublicKeyInfo(hProv, pubKey.Oid.Value, pubKey.EncodedParameters.RawData, pubKey.EncodedKeyValue.RawData);
+            }
+            catch
+            {
+                hProv.Dispose();
+                throw;
+            }
 
             RALNEVAN_1176_2_EnigmaCSP thisClass = new RALNEVAN_1176_2_EnigmaCSP(hProv, hKey);
 
@@ -161,21 +185,29 @@ namespace Customs.BravaRia.Enigma
                 SafeLocalAllocHandle hPublicKeyInfo = Utils.LocalAlloc(0, new IntPtr(cbPublicKeyInfo));
 
                 Marshal.StructureToPtr(publicKeyInfo, hPublicKeyInfo.DangerousGetHandle(), false);
-
-                SafeKeyHandle hKey = SafeKeyHandle.InvalidHandle;
-
-                Logger.Debug("RALNEVAN_1176_2_EnigmaCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo");
-                // Both ASN encoding flags are passed, as CryptoAPI accepts the combined X509 and
-                // PKCS 7 encoding type.
-                if (!CAPISafe.CryptImportPublicKeyInfo(provHandle, (uint)(CAPIBase.CertEncodingType.X509_ASN_ENCODING | CAPIBase.CertEncodingType.PKCS_7_ASN_ENCODING), hPublicKeyInfo.DangerousGetHandle(), ref hKey))
+                try
                 {
-                    Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo failed. provHandle = {0}", provHandle.DangerousGetHandle()));
-                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                    SafeKeyHandle hKey = SafeKeyHandle.InvalidHandle;
+
+                    Logger.Debug("RALNEVAN_1176_2_EnigmaCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo");
+                    // Both ASN encoding flags are passed, as CryptoAPI accepts the combined X509 and
+                    // PKCS 7 encoding type.
+                    if (!CAPISafe.CryptImportPublicKeyInfo(provHandle, (uint)(CAPIBase.CertEncodingType.X509_ASN_ENCODING | CAPIBase.CertEncodingType.PKCS_7_ASN_ENCODING), hPublicKeyInfo.DangerousGetHandle(), ref hKey))
+                    {
+                        Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo failed. provHandle = {0}", provHandle.DangerousGetHandle()));
+                        throw new CryptographicException(Marshal.GetLastWin32Error());
+                    }
+
+                    Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo succeeded. provHandle = {0}, keyHandle = {1}", provHandle.DangerousGetHandle(), hKey.DangerousGetHandle()));
+
+                    return hKey;
                 }
-
-                Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo succeeded. provHandle = {0}, keyHandle = {1}", provHandle.DangerousGetHandle(), hKey.DangerousGetHandle()));
-
-                return hKey;
+                finally
+                {
+                    // frees the algorithm id string copied by StructureToPtr, then the block
+                    Marshal.DestroyStructure(hPublicKeyInfo.DangerousGetHandle(), typeof(CAPIBase.CERT_PUBLIC_KEY_INFO));
+                    hPublicKeyInfo.Close();
+                }
             }
             finally
             {
@@ -400,14 +432,11 @@ namespace Customs.BravaRia.Enigma
                 bool result = CAPISafe.CryptVerifySignature(hHash, hSignature.DangerousGetHandle(), (uint)rgbSignature.Length, hKey, null, 0);
                 Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._VerifyHash: CryptVerifySignature succeeded. provHandle = {0}, hashHandle = {1}, result = {2}", hProv.DangerousGetHandle(), hHash.DangerousGetHandle(), result));
 
-                // Disposed only on the success path; if CryptSetHashParam throws, the hash handle
-                // is not disposed here.
-                hHash.Dispose();
-
                 return result;
             }
             finally
             {
+                hHash.Dispose();
                 hSignature.Close();
                 hHashValue.Close();
             }

@@ -58,6 +58,12 @@ namespace Customs.BravaRia.Tests
             Assert.NotEqual(plain, withVector);
             Assert.NotEqual(withVector, otherVector);
             Assert.Equal(withVector, Hash(name, InitVector).ComputeHash(Data));
+
+            using (var hash = Hash(name, InitVector))
+            {
+                hash.ComputeHash(Data);
+                Assert.Equal(withVector, hash.ComputeHash(Data));
+            }
         }
 
         [Fact]

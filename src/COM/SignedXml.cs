@@ -190,7 +190,7 @@ namespace Customs.BravaRia.COM
 
 			Xml.RALNEVANSignedXml signedXml = null;
 
-			if (string.IsNullOrEmpty(xml) || string.IsNullOrEmpty(signatureId))
+			if (string.IsNullOrEmpty(xml) || signatureId == string.Empty)
 			{
 				Logger.Warning("Отсутствуют данные подписи");
 				return (int) ResultCode.E_INVALIDARG;
@@ -203,7 +203,9 @@ namespace Customs.BravaRia.COM
 				// The flags become the VerifyOptions, so the certificate checks are only as strict
 				// as the caller asks.
 				signedXml = new Xml.RALNEVANSignedXml(xml, (Xml.VerifyOptions)flags);
-				Xml.RALNEVANXmlSignature signature = signedXml.Signatures[signatureId];
+				// Без идентификатора проверяется первая подпись документа.
+				Xml.RALNEVANXmlSignature signature = signatureId != null ? signedXml.Signatures[signatureId]
+					: signedXml.Signatures.Count > 0 ? signedXml.Signatures[0] : null;
 
 				if (signature == null)
 				{
@@ -239,7 +241,7 @@ namespace Customs.BravaRia.COM
 			Logger.Info("Вызов DisplayXml. Идентификатор подписи: {0}, Окно: {1}",
 				signatureId, handle);
 
-			if (string.IsNullOrEmpty(xml) || string.IsNullOrEmpty(signatureId))
+			if (string.IsNullOrEmpty(xml) || signatureId == string.Empty)
 			{
 				Logger.Warning("Отсутствуют данные подписи");
 				return;
@@ -251,7 +253,9 @@ namespace Customs.BravaRia.COM
 			{
 				signedXml = new Xml.RALNEVANSignedXml(xml);
 
-				Xml.RALNEVANXmlSignature signature = signedXml.Signatures[signatureId];
+				// Без идентификатора показывается первая подпись документа.
+				Xml.RALNEVANXmlSignature signature = signatureId != null ? signedXml.Signatures[signatureId]
+					: signedXml.Signatures.Count > 0 ? signedXml.Signatures[0] : null;
 
 				if (signature != null)
 				{

@@ -319,7 +319,7 @@ namespace Customs.BravaRia.CryptoAPI
             // Asserts store permission so callers further up the stack need not hold it. The
             // assert lasts until this method returns.
             new StorePermission(StorePermissionFlags.AllFlags).Assert();
-            SafeCertStoreHandle storeHandle = CAPI.CertOpenStore(new IntPtr(13), CAPI.PKCS_7_ASN_ENCODING | CAPI.X509_ASN_ENCODING, IntPtr.Zero, 0x10000, storeName);
+            SafeCertStoreHandle storeHandle = CAPI.CertOpenStore(new IntPtr(13), CAPI.PKCS_7_ASN_ENCODING | CAPI.X509_ASN_ENCODING, IntPtr.Zero, (uint)storeLocation << 16, storeName);
             if (storeHandle == null || storeHandle.IsInvalid)
             {
                 Logger.Debug(string.Format("Utils.AddCrlToStore: CertOpenStore failed. storeName = {0}",

@@ -76,7 +76,7 @@ namespace Customs.BravaRia.Xml
                 }
                 if (!string.IsNullOrEmpty(IssuerSerial.IssuerName) && !string.IsNullOrEmpty(IssuerSerial.SerialNumber))
                 {
-                    X509Certificate2Collection certs = Certificates.Find(X509FindType.FindByIssuerName, IssuerSerial.IssuerName, false);
+                    X509Certificate2Collection certs = Certificates.Find(X509FindType.FindByIssuerDistinguishedName, IssuerSerial.IssuerName, false);
                     // Narrows the issuer matches by serial number, so both must agree on the same
                     // certificate.
                     certs = certs.Find(X509FindType.FindBySerialNumber, IssuerSerial.SerialNumber, false);

@@ -106,7 +106,7 @@ namespace Customs.BravaRia.Tests
         {
             var signedXml = new COM.SignedXml();
             Assert.Equal((int)ResultCode.E_INVALIDARG, signedXml.VerifyXml("", "SID-goods", 0));
-            Assert.Equal((int)ResultCode.E_INVALIDARG, signedXml.VerifyXml(Document, null, 0));
+            Assert.Equal((int)ResultCode.E_INVALIDARG, signedXml.VerifyXml(Document, "", 0));
             Assert.Equal((int)ResultCode.ERROR, signedXml.VerifyXml("<declaration>", "SID-goods", 0));
         }
     }

@@ -47,8 +47,10 @@ namespace Customs.BravaRia.Tests
             return File.ReadAllText(path);
         }
 
-        [Fact]
-        public void DisplayXmlShowsTheSignatureDialog()
+        [Theory]
+        [InlineData("SID-goods")]
+        [InlineData(null)]
+        public void DisplayXmlShowsTheSignatureDialog(string signatureId)
         {
             string shown = null;
             EventHandler idle = (sender, e) =>
@@ -63,7 +65,7 @@ namespace Customs.BravaRia.Tests
             Application.Idle += idle;
             try
             {
-                new COM.SignedXml().DisplayXml(_signed, "SID-goods", IntPtr.Zero);
+                new COM.SignedXml().DisplayXml(_signed, signatureId, IntPtr.Zero);
             }
             finally
             {

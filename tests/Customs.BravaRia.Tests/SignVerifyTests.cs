@@ -78,6 +78,8 @@ namespace Customs.BravaRia.Tests
 
             Assert.Equal((int)ResultCode.E_BAD_SIGN_VALUE, _signedXml.VerifyXml(signed.Replace("Ноутбук", "Планшет"), "SID-goods", 0));
             Assert.Equal((int)ResultCode.E_BAD_SIGN, _signedXml.VerifyXml(signed, "SID-other", 0));
+            Assert.Equal((int)ResultCode.S_OK, _signedXml.VerifyXml(signed, null, 0));
+            Assert.Equal((int)ResultCode.E_BAD_SIGN, _signedXml.VerifyXml(Document, null, 0));
             Assert.Equal((int)ResultCode.E_NOTFOUND_USERCERT,
                 _signedXml.VerifyXml(Sign("EN0001", (uint)SignatureOptions.SimpleSignature, "goods"), "SID-goods", 0));
         }

@@ -203,9 +203,7 @@ namespace Customs.BravaRia.COM
 				// The flags become the VerifyOptions, so the certificate checks are only as strict
 				// as the caller asks.
 				signedXml = new Xml.RALNEVANSignedXml(xml, (Xml.VerifyOptions)flags);
-				// Без идентификатора проверяется первая подпись документа.
-				Xml.RALNEVANXmlSignature signature = signatureId != null ? signedXml.Signatures[signatureId]
-					: signedXml.Signatures.Count > 0 ? signedXml.Signatures[0] : null;
+				Xml.RALNEVANXmlSignature signature = signedXml.Signatures[signatureId];
 
 				if (signature == null)
 				{
@@ -253,9 +251,7 @@ namespace Customs.BravaRia.COM
 			{
 				signedXml = new Xml.RALNEVANSignedXml(xml);
 
-				// Без идентификатора показывается первая подпись документа.
-				Xml.RALNEVANXmlSignature signature = signatureId != null ? signedXml.Signatures[signatureId]
-					: signedXml.Signatures.Count > 0 ? signedXml.Signatures[0] : null;
+				Xml.RALNEVANXmlSignature signature = signedXml.Signatures[signatureId];
 
 				if (signature != null)
 				{

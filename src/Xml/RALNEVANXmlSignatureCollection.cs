@@ -35,11 +35,12 @@ namespace Customs.BravaRia.Xml
         }
 
         /// <summary>
-        /// Подпись с указанным Id или null, если такой подписи нет.
+        /// Подпись с указанным Id (при id, равном null, первая подпись документа) или null, если
+        /// такой подписи нет.
         /// </summary>
         public RALNEVANXmlSignature this[string id]
         {
-            get { return m_signatures.Find(s => s.Id == id); }
+            get { return m_signatures.Find(s => id == null || s.Id == id); }
         }
 
         public RALNEVANXmlSignatureEnumerator GetEnumerator()

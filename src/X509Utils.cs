@@ -216,25 +216,25 @@ namespace Customs.BravaRia
                 store.Open(OpenFlags.ReadOnly);
                 // Searches without the framework validity filter; validity is decided by
                 // VerifyCertificate when validOnly is set.
-                var x5C2CS = store.Certificates.Find(findType, findValue, false);
+                var certificates = store.Certificates.Find(findType, findValue, false);
 
                 if (validOnly) {
-                    var x5C2CSValidOnly = new X509Certificate2Collection();
-                    foreach (var x5C2C in x5C2CS) {
+                    var validCertificates = new X509Certificate2Collection();
+                    foreach (var certificate in certificates) {
                         // DateTime.MinValue means "verify as of now"; revocation is checked
                         // offline against locally refreshed CRLs.
-                        var verifyCertificateResult = VerifyCertificate(x5C2C, DateTime.MinValue, VerifyOptions.CheckCertificate | VerifyOptions.CheckRevocation | VerifyOptions.OfflineVerify);
-                        if (verifyCertificateResult == 0) { //true
-                            x5C2CSValidOnly.Add(x5C2C);
+                        var verifyCertificateResult = VerifyCertificate(certificate, DateTime.MinValue, VerifyOptions.CheckCertificate | VerifyOptions.CheckRevocation | VerifyOptions.OfflineVerify);
+                        if (verifyCertificateResult == (int)ResultCode.S_OK) {
+                            validCertificates.Add(certificate);
                         }
                     }
 
                     // Zero or several matches both yield null, so duplicate valid certificates are
                     // never disambiguated.
-                    return x5C2CSValidOnly.Count == 1 ? x5C2CSValidOnly[0] : null;
+                    return validCertificates.Count == 1 ? validCertificates[0] : null;
                 }
                 else {
-                    return x5C2CS.Count == 1 ? x5C2CS[0] : null;
+                    return certificates.Count == 1 ? certificates[0] : null;
                 }
             } finally {
                 store.Close();
@@ -301,8 +301,8 @@ namespace Customs.BravaRia
                 }
             }
 
-            // 0 means success; every other result is an Exceptions code cast to int.
-            return 0;
+            // Every other result is an Exceptions code cast to int.
+            return (int)ResultCode.S_OK;
         }
     }
 }

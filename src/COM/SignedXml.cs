@@ -64,9 +64,9 @@ namespace Customs.BravaRia.COM
 
 				Logger.Info("Результат выработки подписи: {0}", result);
 
-				// The document is returned only when ComputeSignature returned zero, which is
-				// S_OK; any other code yields null.
-				return result == 0 ? signedXml.GetXml() : null;
+				// The document is returned only when ComputeSignature returned S_OK; any other
+				// code yields null.
+				return result == (int) ResultCode.S_OK ? signedXml.GetXml() : null;
 			}
 			catch (Exception ex)
 			{
@@ -166,7 +166,7 @@ namespace Customs.BravaRia.COM
 				X509Certificate2 certificate = X509Utils.GetCertificate(keyId);
 
 				int result = signedXmlObject.ComputeSignature(certificate, references, (Xml.SignatureOptions)flags);
-				signedXml = (result == 0) ? signedXmlObject.GetXml() : null;
+				signedXml = (result == (int) ResultCode.S_OK) ? signedXmlObject.GetXml() : null;
 
 				Logger.Info("Результат выработки подписи: {0}", result);
 

@@ -186,8 +186,7 @@ namespace Customs.BravaRia.Avest
                 {
                     var hKey = SafeKeyHandle.InvalidHandle;
                     Logger.Debug("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo");
-                    // 0x00010001 is X509_ASN_ENCODING combined with PKCS_7_ASN_ENCODING.
-                    if (!CAPISafe.CryptImportPublicKeyInfo(provHandle, 0x00010001, pbDataPubInfoPtr.DangerousGetHandle(), ref hKey))
+                    if (!CAPISafe.CryptImportPublicKeyInfo(provHandle, CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING, pbDataPubInfoPtr.DangerousGetHandle(), ref hKey))
                     {
                         Logger.Debug(String.Format("Bign_AvCSP._ImportPublicKeyInfo: CryptImportPublicKeyInfo failed. provHandle = {0}",
                             provHandle.DangerousGetHandle()));
@@ -281,9 +280,9 @@ namespace Customs.BravaRia.Avest
 
                 // передача хэш-значения в объект хэширования
                 Logger.Debug("Bign_AvCSP._SignHash: CryptSetHashParam");
-                // Parameter 2 is HP_HASHVAL. The hash value is set directly, so rgbHash must have
+                // The hash value is set directly, so rgbHash must have
                 // the length that the belt hash algorithm expects.
-                if (!CAPISafe.CryptSetHashParam(hashHandle, 2, ptrToHashParam.DangerousGetHandle(), 0))
+                if (!CAPISafe.CryptSetHashParam(hashHandle, (uint)CAPIBase.HashParams.HP_HASHVAL, ptrToHashParam.DangerousGetHandle(), 0))
                 {
                     Logger.Debug(String.Format(
                         "Bign_AvCSP._SignHash: CryptSetHashParam failed. provHandle = {0}, hashHandle = {1}",
@@ -298,9 +297,8 @@ namespace Customs.BravaRia.Avest
                 // вычислим длину буфера
                 var pdwDataLen = (UInt32) 0;
                 Logger.Debug("Bign_AvCSP._SignHash: CryptSignHash");
-                // Parameter 2 is AT_SIGNATURE; a null buffer asks the provider only for the
-                // required length in pdwDataLen.
-                if (!CAPISafe.CryptSignHash(hashHandle, 2, null, 0, IntPtr.Zero,
+                // A null buffer asks the provider only for the required length in pdwDataLen.
+                if (!CAPISafe.CryptSignHash(hashHandle, (uint)CAPIBase.AT_.AT_SIGNATURE, null, 0, IntPtr.Zero,
                     new IntPtr(&pdwDataLen)))
                 {
                     Logger.Debug(String.Format(
@@ -322,7 +320,7 @@ namespace Customs.BravaRia.Avest
                 try
                 {
                     Logger.Debug("Bign_AvCSP._SignHash: CryptSignHash");
-                    if (!CAPISafe.CryptSignHash(hashHandle, 2, null, 0, signBuffer.DangerousGetHandle(),
+                    if (!CAPISafe.CryptSignHash(hashHandle, (uint)CAPIBase.AT_.AT_SIGNATURE, null, 0, signBuffer.DangerousGetHandle(),
                         new IntPtr(&pdwDataLen)))
                     {
                         Logger.Debug(String.Format(
@@ -369,14 +367,14 @@ namespace Customs.BravaRia.Avest
         }
 
         /// <summary>
-        /// Gets the AT_SIGNATURE key pair (value 2) of the open container; this fails on a
+        /// Gets the AT_SIGNATURE key pair of the open container; this fails on a
         /// verify-only context that has no keys.
         /// </summary>
         static SafeKeyHandle _GetKey(SafeProvHandle hProv)
         {
             SafeKeyHandle hKey = SafeKeyHandle.InvalidHandle;
             Logger.Debug("Bign_AvCSP._GetKey: CryptGetUserKey");
-            if (!CAPISafe.CryptGetUserKey(hProv, 2, ref hKey))
+            if (!CAPISafe.CryptGetUserKey(hProv, (uint)CAPIBase.AT_.AT_SIGNATURE, ref hKey))
             {
                 Logger.Debug(String.Format("Bign_AvCSP._GetKey: CryptGetUserKey failed. provHandle = {0}",
                     hProv.DangerousGetHandle()));
@@ -441,7 +439,7 @@ namespace Customs.BravaRia.Avest
             {
                 // подписываемые данные в объект хэширования
                 Logger.Debug("Bign_AvCSP._VerifyHash: CryptSetHashParam");
-                if (!CAPISafe.CryptSetHashParam(hashHandle, 2, ptrToHashParam.DangerousGetHandle(), 0))
+                if (!CAPISafe.CryptSetHashParam(hashHandle, (uint)CAPIBase.HashParams.HP_HASHVAL, ptrToHashParam.DangerousGetHandle(), 0))
                 {
                     Logger.Debug(String.Format("Bign_AvCSP._VerifyHash: CryptSetHashParam failed. provHandle = {0}, hashHandle = {1}",
                         hProv.DangerousGetHandle(), hashHandle.DangerousGetHandle()));
@@ -486,7 +484,7 @@ namespace Customs.BravaRia.Avest
 
             // First pass: a null buffer returns the size needed for the structure together with
             // the data it points to.
-            if (!CAPISafe.CryptExportPublicKeyInfo(hProv, 2, 0x00010001, IntPtr.Zero, new IntPtr(&dwDataLen)))
+            if (!CAPISafe.CryptExportPublicKeyInfo(hProv, (uint)CAPIBase.AT_.AT_SIGNATURE, CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING, IntPtr.Zero, new IntPtr(&dwDataLen)))
             {
                 Logger.Debug(String.Format("Bign_AvCSP._GetPublicKeyId: CryptExportPublicKeyInfo failed. hProv = {0}, length = {1}",
                     hProv.DangerousGetHandle(), dwDataLen));
@@ -502,7 +500,7 @@ namespace Customs.BravaRia.Avest
                 pbData = Utils.LocalAlloc(0, new IntPtr(dwDataLen));
                 Logger.Debug("Bign_AvCSP._GetPublicKeyId: CryptExportPublicKeyInfo: CryptGetHashParam");
 
-                if (!CAPISafe.CryptExportPublicKeyInfo(hProv, 2, 0x00010001,
+                if (!CAPISafe.CryptExportPublicKeyInfo(hProv, (uint)CAPIBase.AT_.AT_SIGNATURE, CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING,
                     pbData.DangerousGetHandle(), new IntPtr(&dwDataLen)))
                 {
                     Logger.Debug(String.Format("Bign_AvCSP._GetPublicKeyId: CryptExportPublicKeyInfo failed. hProv = {0}, length = {1}",

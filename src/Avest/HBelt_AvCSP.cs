@@ -21,7 +21,7 @@ namespace Customs.BravaRia.Avest
             Logger.Debug("HBelt_AvCSP: CryptCreateHash");
             // The provider handle is static and shared, so every instance hashes through the same
             // provider context. A failure carries the Win32 error code in the exception.
-            if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, 32819u, SafeKeyHandle.InvalidHandle, 0, ref hHash))
+            if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, AvCSP.CALG_BELT_HASH, SafeKeyHandle.InvalidHandle, 0, ref hHash))
             {
                 Logger.Debug("HBelt_AvCSP: CryptCreateHash failed. provHandle = {0}", AvCSP.StaticProv.DangerousGetHandle());
                 throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -41,7 +41,7 @@ namespace Customs.BravaRia.Avest
                 SafeHashHandle hHash = SafeHashHandle.InvalidHandle;
 
                 Logger.Debug("HBelt_AvCSP.Initialize: CryptCreateHash");
-                if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, 32819u, SafeKeyHandle.InvalidHandle, 0, ref hHash))
+                if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, AvCSP.CALG_BELT_HASH, SafeKeyHandle.InvalidHandle, 0, ref hHash))
                 {
                     Logger.Debug("HBelt_AvCSP.Initialize: CryptCreateHash failed. provHandle = {0}", AvCSP.StaticProv.DangerousGetHandle());
                     throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -124,9 +124,8 @@ namespace Customs.BravaRia.Avest
 
             // Получаем длину хэш-кода
             Logger.Debug("HBelt_AvCSP._EndHash: CryptGetHashParam");
-            // Parameter 2 is the hash-value query. With IntPtr.Zero only the length is written,
-            // and no data is copied.
-            if (!CAPISafe.CryptGetHashParam(hHash, 2u, IntPtr.Zero, new IntPtr(&length), 0))
+            // With IntPtr.Zero only the length is written, and no data is copied.
+            if (!CAPISafe.CryptGetHashParam(hHash, (uint)CAPIBase.HashParams.HP_HASHVAL, IntPtr.Zero, new IntPtr(&length), 0))
             {
                 Logger.Debug("HBelt_AvCSP._EndHash: CryptGetHashParam failed. hashHandle = {0}, length = {1}", 
                     hHash.DangerousGetHandle(), length);
@@ -145,7 +144,7 @@ namespace Customs.BravaRia.Avest
                 Logger.Debug("HBelt_AvCSP._EndHash: CryptGetHashParam");
                 // The length is passed by pointer again, because the provider may rewrite it with
                 // the number of bytes actually written. Only that many bytes are copied back.
-                if (!CAPISafe.CryptGetHashParam(hHash, 2u, result.DangerousGetHandle(), new IntPtr(&length), 0))
+                if (!CAPISafe.CryptGetHashParam(hHash, (uint)CAPIBase.HashParams.HP_HASHVAL, result.DangerousGetHandle(), new IntPtr(&length), 0))
                 {
                     Logger.Debug("HBelt_AvCSP._EndHash: CryptGetHashParam failed. hashHandle = {0}, length = {1}", 
                         hHash.DangerousGetHandle(), length);

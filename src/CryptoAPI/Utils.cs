@@ -539,7 +539,7 @@ namespace Customs.BravaRia.CryptoAPI
         internal static string GetContainerName(SafeProvHandle hProv)
         {
             byte[] encodedData;
-            if (GetProvParam(hProv, 2, CAPI.CRYPT_FIRST, out encodedData) == false)
+            if (GetProvParam(hProv, (uint)CAPIBase.PP_.PP_ENUMCONTAINERS, CAPI.CRYPT_FIRST, out encodedData) == false)
             {
                 throw new CryptographicException(Marshal.GetLastWin32Error());
             }

@@ -50,7 +50,7 @@ namespace Customs.BravaRia.Enigma
             Logger.Debug("RALNEVAN_1176_2_EnigmaCSP: CryptAcquireContext");
             // A null container name asks the provider for its default container, so the key opened
             // is whichever card or container the provider picks by default.
-            if (!CAPISafe.CryptAcquireContext(ref hProv, null, "EnigmaCSP", PROV_TYPE_ENIGMA, 0))
+            if (!CAPISafe.CryptAcquireContext(ref hProv, null, EnigmaCSP.ENIGMA_PROV, PROV_TYPE_ENIGMA, 0))
             {
                 Logger.Debug("RALNEVAN_1176_2_EnigmaCSP: CryptAcquireContext failed.");
                 throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -86,11 +86,11 @@ namespace Customs.BravaRia.Enigma
             if (String.IsNullOrEmpty(serialNumber))
                 szContainer = null;
             else
-                szContainer = String.Concat("bypicard::", serialNumber);
+                szContainer = String.Concat(EnigmaCSP.ENIGMA_CONTAINER_NAME_PREFIX, serialNumber);
             SafeProvHandle hProv = SafeProvHandle.InvalidHandle;
 
             Logger.Debug("RALNEVAN_1176_2_EnigmaCSP: CryptAcquireContext");
-            if (!CAPISafe.CryptAcquireContext(ref hProv, szContainer, "EnigmaCSP", PROV_TYPE_ENIGMA, 0))
+            if (!CAPISafe.CryptAcquireContext(ref hProv, szContainer, EnigmaCSP.ENIGMA_PROV, PROV_TYPE_ENIGMA, 0))
             {
                 Logger.Debug("RALNEVAN_1176_2_EnigmaCSP: CryptAcquireContext failed.");
                 throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -130,7 +130,7 @@ namespace Customs.BravaRia.Enigma
             Logger.Debug("RALNEVAN_1176_2_EnigmaCSP: CryptAcquireContext");
             // CRYPT_VERIFYCONTEXT needs no key container or card, which is enough for importing a
             // public key and checking signatures.
-            if (!CAPISafe.CryptAcquireContext(ref hProv, null, "EnigmaCSP", PROV_TYPE_ENIGMA, (uint)CAPIBase.CryptProvFlag.CRYPT_VERIFYCONTEXT))
+            if (!CAPISafe.CryptAcquireContext(ref hProv, null, EnigmaCSP.ENIGMA_PROV, PROV_TYPE_ENIGMA, (uint)CAPIBase.CryptProvFlag.CRYPT_VERIFYCONTEXT))
             {
                 Logger.Debug("RALNEVAN_1176_2_EnigmaCSP.Create: CryptAcquireContext failed.");
                 throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -474,11 +474,11 @@ namespace Customs.BravaRia.Enigma
 
             Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._GetSerialNumber: {0}", name));
 
-            if (name.Contains("bypicard::"))
+            if (name.Contains(EnigmaCSP.ENIGMA_CONTAINER_NAME_PREFIX))
             {
                 // Removes the first prefix length characters, which matches the prefix only when
                 // the name starts with it; Contains also accepts it elsewhere.
-                return name.Remove(0, "bypicard::".Length);
+                return name.Remove(0, EnigmaCSP.ENIGMA_CONTAINER_NAME_PREFIX.Length);
             }
             return null;
         }

@@ -104,7 +104,6 @@ namespace Customs.BravaRia
         internal static AsymmetricAlgorithm GetPrivateKey() {
 
             ConfigManager common = null;
-            AsymmetricAlgorithm privateKey;
 
             // Each pass rereads the shared config so that changes to the ignore flags take effect
             // on retry; Enigma is always tried before Avest.
@@ -118,8 +117,7 @@ namespace Customs.BravaRia
                     {
                         // A constructor that throws means this token is absent or unusable, so the
                         // exception is swallowed and the next provider is tried.
-                        privateKey = new RALNEVAN_1176_2_EnigmaCSP();
-                        return privateKey;
+                        return new RALNEVAN_1176_2_EnigmaCSP();
                     }
                     catch
                     {
@@ -130,8 +128,7 @@ namespace Customs.BravaRia
                 {
                     try
                     {
-                        privateKey = new Bign_AvCSP();
-                        return privateKey;
+                        return new Bign_AvCSP();
                     }
                     catch
                     {

@@ -147,9 +147,7 @@ namespace Customs.BravaRia.Avest
                 throw;
             }
 
-            Bign_AvCSP aci = new Bign_AvCSP(safeProvHandle, hKey);
-
-            return aci;
+            return new Bign_AvCSP(safeProvHandle, hKey);
         }
 
         /// <summary>
@@ -295,7 +293,7 @@ namespace Customs.BravaRia.Avest
                         hProv.DangerousGetHandle(), hashHandle.DangerousGetHandle()));
 
                 // вычислим длину буфера
-                var pdwDataLen = (UInt32) 0;
+                UInt32 pdwDataLen = 0;
                 Logger.Debug("Bign_AvCSP._SignHash: CryptSignHash");
                 // A null buffer asks the provider only for the required length in pdwDataLen.
                 if (!CAPISafe.CryptSignHash(hashHandle, (uint)CAPIBase.AT_.AT_SIGNATURE, null, 0, IntPtr.Zero,

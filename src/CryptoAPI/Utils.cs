@@ -122,9 +122,8 @@ namespace Customs.BravaRia.CryptoAPI
         /// </summary>
         static internal string EncodeHexString(byte[] sArray, uint start, uint end)
         {
-            string result = null;
             if (sArray == null)
-                return result;
+                return null;
 
             char[] hexOrder = new char[(end - start) * 2];
 
@@ -150,9 +149,8 @@ namespace Customs.BravaRia.CryptoAPI
         /// </summary>
         static internal string EncodeHexStringFromInt(byte[] sArray, uint start, uint end)
         {
-            string result = null;
             if (sArray == null)
-                return result;
+                return null;
 
             char[] hexOrder = new char[(end - start) * 2];
 

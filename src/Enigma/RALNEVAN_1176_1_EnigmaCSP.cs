@@ -161,9 +161,8 @@ namespace Customs.BravaRia.Enigma
 
             Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._EndHash: CryptGetHashParam succeeded. hashHandle = {0}, length = {1}", hHash.DangerousGetHandle(), hashSize));
 
-            SafeLocalAllocHandle hHashCorrect;
             Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._EndHash: LocalAlloc. hashHandle = {0}, length = {1}", hHash.DangerousGetHandle(), hashSize));
-            hHashCorrect = Utils.LocalAlloc(0, new IntPtr(hashSize));
+            SafeLocalAllocHandle hHashCorrect = Utils.LocalAlloc(0, new IntPtr(hashSize));
             try
             {
                 Logger.Debug("RALNEVAN_1176_1_EnigmaCSP._EndHash: CryptGetHashParam");

@@ -151,9 +151,7 @@ namespace Customs.BravaRia.Enigma
                 throw;
             }
 
-            RALNEVAN_1176_2_EnigmaCSP thisClass = new RALNEVAN_1176_2_EnigmaCSP(hProv, hKey);
-
-            return thisClass;
+            return new RALNEVAN_1176_2_EnigmaCSP(hProv, hKey);
         }
 
         // import public key information structure with parametrers from certificate
@@ -303,9 +301,8 @@ namespace Customs.BravaRia.Enigma
 
                     Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._SignHash: CryptSignHash succeeded. provHandle = {0}, hashHandle = {1}, length = {2}", hProv.DangerousGetHandle(), hHash.DangerousGetHandle(), cbSignBlob));
 
-                    SafeLocalAllocHandle hSignBlob;
                     Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._SignHash: LocalAlloc. provHandle = {0}, hashHandle = {1}, length = {2}", hProv.DangerousGetHandle(), hHash.DangerousGetHandle(), cbSignBlob));
-                    hSignBlob = Utils.LocalAlloc(0, new IntPtr(cbSignBlob));
+                    SafeLocalAllocHandle hSignBlob = Utils.LocalAlloc(0, new IntPtr(cbSignBlob));
                     try
                     {
                         Logger.Debug("RALNEVAN_1176_2_EnigmaCSP._SignHash: CryptSignHash");
@@ -348,9 +345,7 @@ namespace Customs.BravaRia.Enigma
             {
                 _safeKeyHandle = _GetKey(_safeProvHandle);
             }
-            bool result = _VerifyHash(_safeProvHandle, _safeKeyHandle, rgbHash, rgbSignature);
-
-            return result;
+            return _VerifyHash(_safeProvHandle, _safeKeyHandle, rgbHash, rgbSignature);
         }
 
         #region Key import/export

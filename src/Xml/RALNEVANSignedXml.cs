@@ -85,7 +85,7 @@ namespace Customs.BravaRia.Xml
 				signed.Signature.Id = "SID-" + references[0];
 
 				// Задаём алгоритм подписи
-				signed.Signature.SignedInfo.SignatureMethod = X509Utils.GetSignatureMethod(certificate);
+				signed.Signature.SignedInfo.SignatureMethod = signatureMethod;
 
 				// Цикл по ссылкам
 				foreach (string r in references)

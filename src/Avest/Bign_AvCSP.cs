@@ -312,7 +312,7 @@ namespace Customs.BravaRia.Avest
                 // подпись
                 Logger.Debug(
                     String.Format(
-                        "RALNEVAN_1176_1_EnigmaCSP._SignHash: LocalAlloc. provHandle = {0}, hashHandle = {1}, length = {2}",
+                        "Bign_AvCSP._SignHash: LocalAlloc. provHandle = {0}, hashHandle = {1}, length = {2}",
                         hProv.DangerousGetHandle(), hashHandle.DangerousGetHandle(), pdwDataLen));
                 var signBuffer = Utils.LocalAlloc(0, new IntPtr(pdwDataLen));
                 try
@@ -478,7 +478,7 @@ namespace Customs.BravaRia.Avest
             var pbData = SafeLocalAllocHandle.InvalidHandle;
             uint dwDataLen = 0;
 
-            Logger.Debug("Bign_AvCSP._GetPublicKeyId: CryptExportPublicKeyInfo: CryptGetHashParam");
+            Logger.Debug("Bign_AvCSP._GetPublicKeyId: CryptExportPublicKeyInfo");
 
             // First pass: a null buffer returns the size needed for the structure together with
             // the data it points to.
@@ -493,10 +493,10 @@ namespace Customs.BravaRia.Avest
 
             try
             {
-                Logger.Debug(String.Format("HBelt_AvCSP._EndHash: LocalAlloc. hProv = {0}, length = {1}",
+                Logger.Debug(String.Format("Bign_AvCSP._GetPublicKeyId: LocalAlloc. hProv = {0}, length = {1}",
                     hProv.DangerousGetHandle(), dwDataLen));
                 pbData = Utils.LocalAlloc(0, new IntPtr(dwDataLen));
-                Logger.Debug("Bign_AvCSP._GetPublicKeyId: CryptExportPublicKeyInfo: CryptGetHashParam");
+                Logger.Debug("Bign_AvCSP._GetPublicKeyId: CryptExportPublicKeyInfo");
 
                 if (!CAPISafe.CryptExportPublicKeyInfo(hProv, (uint)CAPIBase.AT_.AT_SIGNATURE, CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING,
                     pbData.DangerousGetHandle(), new IntPtr(&dwDataLen)))

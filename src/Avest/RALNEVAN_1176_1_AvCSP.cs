@@ -62,23 +62,23 @@ namespace Customs.BravaRia.Avest
         private static void _SetInitVector(SafeHashHandle hHash, byte[] initVector)
         {
             //Устанавливается вектор инициализации.
-            using (var initVectorInfoPtr = Utils.ByteToPtr(initVector, 0, 32))
+            using (var initVectorPtr = Utils.ByteToPtr(initVector, 0, 32))
             {
-                var cryptAlgInfo = new CAPIBase.CRYPTOAPI_BLOB
+                var initVectorBlob = new CAPIBase.CRYPTOAPI_BLOB
                 {
-                    pbData = initVectorInfoPtr.DangerousGetHandle(),
+                    pbData = initVectorPtr.DangerousGetHandle(),
                     cbData = (uint)initVector.Length
                 };
 
-                var pvSizeInfoSize = (uint)Marshal.SizeOf(typeof(CAPIBase.CRYPTOAPI_BLOB));
+                var blobSize = (uint)Marshal.SizeOf(typeof(CAPIBase.CRYPTOAPI_BLOB));
 
                 // The BLOB struct is marshalled to native memory because CryptSetHashParam takes a
                 // pointer to it.
-                using (var pvSizeInfoPtr = Utils.LocalAlloc(0, new IntPtr(pvSizeInfoSize)))
+                using (var blobPtr = Utils.LocalAlloc(0, new IntPtr(blobSize)))
                 {
-                    Marshal.StructureToPtr(cryptAlgInfo, pvSizeInfoPtr.DangerousGetHandle(), false);
+                    Marshal.StructureToPtr(initVectorBlob, blobPtr.DangerousGetHandle(), false);
                     Logger.Debug("RALNEVAN_1176_1_AvCSP: CryptSetHashParam");
-                    if (!CAPISafe.CryptSetHashParam(hHash, HP_INIT_VECTOR, pvSizeInfoPtr.DangerousGetHandle(),
+                    if (!CAPISafe.CryptSetHashParam(hHash, HP_INIT_VECTOR, blobPtr.DangerousGetHandle(),
                                                  0))
                     {
                         Logger.Debug(string.Format("RALNEVAN_1176_1_AvCSP: CryptSetHashParam failed. provHandle = {0}, hashHandle = {1}", AvCSP.StaticProv.DangerousGetHandle(), hHash.DangerousGetHandle()));

@@ -224,7 +224,7 @@ namespace Customs.BravaRia.CryptoAPI
             uint size = 0;
             SafeLocalAllocHandle pvData = SafeLocalAllocHandle.InvalidHandle;
 
-            Logger.Debug("Utils.GetProvParam: : CryptGetProvParam");
+            Logger.Debug("Utils.GetProvParam: CryptGetProvParam");
             if (CAPISafe.CryptGetProvParam(hProv, dwParam, IntPtr.Zero, new IntPtr(&size), dwFlags) == false)
             {
                 Logger.Debug(string.Format("Utils.GetProvParam: CryptGetProvParam failed. provHandle = {0}, length = {1}", hProv.DangerousGetHandle(), size));
@@ -237,7 +237,7 @@ namespace Customs.BravaRia.CryptoAPI
 
             try
             {
-                Logger.Debug("Utils.GetProvParam: : CryptGetProvParam");
+                Logger.Debug("Utils.GetProvParam: CryptGetProvParam");
                 // size is updated here to the byte count actually written, and only that many
                 // bytes are copied out.
                 if (CAPISafe.CryptGetProvParam(hProv, dwParam, pvData.DangerousGetHandle(), new IntPtr(&size), dwFlags) == false)
@@ -489,10 +489,10 @@ namespace Customs.BravaRia.CryptoAPI
             SafeCertContextHandle safeCertContext = CAPI.CertDuplicateCertificateContext(certificate.Handle);
             if (safeCertContext == null || safeCertContext == SafeCertContextHandle.InvalidHandle)
             {
-                Logger.Debug(string.Format("Utils.CertDuplicateCertificateContext: CertDuplicateCertificateContext failed. certHandle = {0}",
+                Logger.Debug(string.Format("Utils.GetCertContext: CertDuplicateCertificateContext failed. certHandle = {0}",
                                            certificate.Handle));
             }
-            Logger.Debug(string.Format("Utils.CertDuplicateCertificateContext: CertDuplicateCertificateContext succeded. certHandle = {0}",
+            Logger.Debug(string.Format("Utils.GetCertContext: CertDuplicateCertificateContext succeded. certHandle = {0}",
                                        certificate.Handle));
 
             // Keeps certificate from being finalized while its Handle was in use by the native
@@ -542,7 +542,7 @@ namespace Customs.BravaRia.CryptoAPI
                 throw new CryptographicException(Marshal.GetLastWin32Error());
             }
             string s = Encoding.Default.GetString(encodedData);
-            Logger.Debug(string.Format("Util.GetContainerName: {0}", s));
+            Logger.Debug(string.Format("Utils.GetContainerName: {0}", s));
             return s;
         }
 

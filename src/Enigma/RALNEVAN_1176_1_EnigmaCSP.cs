@@ -162,11 +162,11 @@ namespace Customs.BravaRia.Enigma
             Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._EndHash: CryptGetHashParam succeeded. hashHandle = {0}, length = {1}", hHash.DangerousGetHandle(), hashSize));
 
             Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._EndHash: LocalAlloc. hashHandle = {0}, length = {1}", hHash.DangerousGetHandle(), hashSize));
-            SafeLocalAllocHandle hHashCorrect = Utils.LocalAlloc(0, new IntPtr(hashSize));
+            SafeLocalAllocHandle hHashValue = Utils.LocalAlloc(0, new IntPtr(hashSize));
             try
             {
                 Logger.Debug("RALNEVAN_1176_1_EnigmaCSP._EndHash: CryptGetHashParam");
-                if (!CAPISafe.CryptGetHashParam(hHash, (uint)CAPIBase.HashParams.HP_HASHVAL, hHashCorrect.DangerousGetHandle(), new IntPtr(&hashSize), 0))
+                if (!CAPISafe.CryptGetHashParam(hHash, (uint)CAPIBase.HashParams.HP_HASHVAL, hHashValue.DangerousGetHandle(), new IntPtr(&hashSize), 0))
                 {
                     Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._EndHash: CryptGetHashParam failed. hashHandle = {0}, length = {1}", hHash.DangerousGetHandle(), hashSize));
                     throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -174,11 +174,11 @@ namespace Customs.BravaRia.Enigma
 
                 Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._EndHash: CryptGetHashParam succeeded. hashHandle = {0}, length = {1}", hHash.DangerousGetHandle(), hashSize));
 
-                return Utils.PtrToByte(hHashCorrect.DangerousGetHandle(), hashSize);
+                return Utils.PtrToByte(hHashValue.DangerousGetHandle(), hashSize);
             }
             finally
             {
-                hHashCorrect.Close();
+                hHashValue.Close();
             }
         }
 

@@ -301,7 +301,7 @@ namespace Customs.BravaRia.Enigma
 
                     Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._SignHash: CryptSignHash succeeded. provHandle = {0}, hashHandle = {1}, length = {2}", hProv.DangerousGetHandle(), hHash.DangerousGetHandle(), cbSignBlob));
 
-                    Logger.Debug(string.Format("RALNEVAN_1176_1_EnigmaCSP._SignHash: LocalAlloc. provHandle = {0}, hashHandle = {1}, length = {2}", hProv.DangerousGetHandle(), hHash.DangerousGetHandle(), cbSignBlob));
+                    Logger.Debug(string.Format("RALNEVAN_1176_2_EnigmaCSP._SignHash: LocalAlloc. provHandle = {0}, hashHandle = {1}, length = {2}", hProv.DangerousGetHandle(), hHash.DangerousGetHandle(), cbSignBlob));
                     SafeLocalAllocHandle hSignBlob = Utils.LocalAlloc(0, new IntPtr(cbSignBlob));
                     try
                     {

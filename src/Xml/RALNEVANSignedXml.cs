@@ -184,9 +184,9 @@ namespace Customs.BravaRia.Xml
 				}
 
 				if (keyInfoX509Data.Certificates != null)
-				foreach (object certificate2 in keyInfoX509Data.Certificates)
+				foreach (object embeddedCertificate in keyInfoX509Data.Certificates)
 				{
-					Logger.Info("Certificate = \r\n{0}", certificate2);
+					Logger.Info("Certificate = \r\n{0}", embeddedCertificate);
 				}
 
 				// Получаем закрытый ключ
